@@ -115,7 +115,10 @@ static class Program {
 
     static void CreateShortcut(string lnkPath, string targetPath, string workDir, string iconPath) {
         try {
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            Type shellType;
+            // Mono has no COM and throws here, so the stand-in stubs/WshShell.cs takes its place.
+            try { shellType = Type.GetTypeFromProgID("WScript.Shell"); }
+            catch (NotImplementedException) { shellType = Type.GetType("WshShell"); }
             // Late binding through dynamic reaches the WScript.Shell COM object without an interop
             // reference.
             dynamic shell = Activator.CreateInstance(shellType);
