@@ -70,6 +70,15 @@ public class InstallerTests : IDisposable {
     }
 
     [Fact]
+    public void NodeCheckWarnsOnlyWhenNodeIsNotOnPath() {
+        Directory.CreateDirectory(desktop);
+        Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + originalPath);
+        Assert.DoesNotContain("AVISO", Run(DialogResult.No)[0][1]);
+        Environment.SetEnvironmentVariable("PATH", stubs);
+        Assert.Contains("AVISO: Node.js nao foi detectado", Run(DialogResult.No)[0][1]);
+    }
+
+    [Fact]
     public void FailureShowsErrorDialogWithMessageAndStackTrace() {
         var shown = Run(DialogResult.OK);
         Assert.Single(shown);
