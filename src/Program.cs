@@ -34,32 +34,35 @@ static class Program {
                 if (any.Length > 0) resName = any[0];
             }
             if (resName == null) throw new System.Exception("Recurso pkg.zip nao encontrado no instalador.");
-            using (var s = asm.GetManifestResourceStream(resName))
-            using (var fs = System.IO.File.Create(tempZip)) {
-                s.CopyTo(fs);
-            }
-            // Extract
-            using (var archive = ZipFile.OpenRead(tempZip)) {
-                foreach (ZipArchiveEntry entry in archive.Entries) {
-                    // Zip entry names use '/' separators, so they are converted before Combine
-                    // builds a native path under installDir.
-                    string dest = System.IO.Path.Combine(installDir, entry.FullName.Replace('/', System.IO.Path.DirectorySeparatorChar));
-                    // Entries ending in a separator are directory records with no data, so only
-                    // the folder is created.
-                    if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\")) {
-                        System.IO.Directory.CreateDirectory(dest);
-                    } else {
-                        string parent = System.IO.Path.GetDirectoryName(dest);
-                        // Parent folders are created first because an archive need not list
-                        // directory entries before the files inside them.
-                        if (!string.IsNullOrEmpty(parent)) System.IO.Directory.CreateDirectory(parent);
-                        // Overwrite is true so running the installer again replaces earlier files
-                        // instead of failing.
-                        entry.ExtractToFile(dest, true);
+            try {
+                using (var s = asm.GetManifestResourceStream(resName))
+                using (var fs = System.IO.File.Create(tempZip)) {
+                    s.CopyTo(fs);
+                }
+                // Extract
+                using (var archive = ZipFile.OpenRead(tempZip)) {
+                    foreach (ZipArchiveEntry entry in archive.Entries) {
+                        // Zip entry names use '/' separators, so they are converted before Combine
+                        // builds a native path under installDir.
+                        string dest = System.IO.Path.Combine(installDir, entry.FullName.Replace('/', System.IO.Path.DirectorySeparatorChar));
+                        // Entries ending in a separator are directory records with no data, so only
+                        // the folder is created.
+                        if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\")) {
+                            System.IO.Directory.CreateDirectory(dest);
+                        } else {
+                            string parent = System.IO.Path.GetDirectoryName(dest);
+                            // Parent folders are created first because an archive need not list
+                            // directory entries before the files inside them.
+                            if (!string.IsNullOrEmpty(parent)) System.IO.Directory.CreateDirectory(parent);
+                            // Overwrite is true so running the installer again replaces earlier files
+                            // instead of failing.
+                            entry.ExtractToFile(dest, true);
+                        }
                     }
                 }
+            } finally {
+                System.IO.File.Delete(tempZip);
             }
-            System.IO.File.Delete(tempZip);
 
             // Create shortcuts
             CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "CostIntel Industrial.lnk"),

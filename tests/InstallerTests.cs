@@ -85,5 +85,10 @@ public class InstallerTests : IDisposable {
         Assert.Contains("Erro", shown[0][0]);
         Assert.Contains("Falha ao criar atalho " + Path.Combine(desktop, "CostIntel Industrial.lnk"), shown[0][1]);
         Assert.Contains("at Program.Main", shown[0][1]);
+        // A locked file stops the extraction; the temporary package copy is still deleted.
+        int tempZips = Directory.GetFiles(Path.GetTempPath(), "costintel_pkg_*.zip").Length;
+        using (File.Open(Path.Combine(home, "data", "Programs", "CostIntel Industrial", "iniciar-costintel.bat"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Contains("iniciar-costintel.bat", Run(DialogResult.OK)[0][1]);
+        Assert.Equal(tempZips, Directory.GetFiles(Path.GetTempPath(), "costintel_pkg_*.zip").Length);
     }
 }
