@@ -16,10 +16,9 @@ static class Program {
         try {
             System.IO.Directory.CreateDirectory(installDir);
             // Extract embedded pkg.zip
-            string tempExtract = System.IO.Path.GetTempPath();
             // The GUID suffix gives each run its own temp file, so a leftover or parallel run
             // cannot clash.
-            string tempZip = System.IO.Path.Combine(tempExtract, "costintel_pkg_" + System.Guid.NewGuid().ToString("N") + ".zip");
+            string tempZip = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "costintel_pkg_" + System.Guid.NewGuid().ToString("N") + ".zip");
 
             // Look for the package resource by suffix and fall back to the
             // first manifest resource if none matches.
